@@ -290,16 +290,16 @@ public partial class MainWindow : Window
 
         var window = new PresenceCheckWindow(
             challenge,
-            onResumed: () =>
+            onPassed: () =>
             {
                 _trackingService.SetPresencePaused(false);
                 _presenceCheckService.NotifyPromptClosed();
             },
-            onFailed: reason =>
+            onPaused: reason =>
             {
                 _trackingService.SetPresencePaused(true, reason);
             },
-            onClosedWithoutAction: () =>
+            onResumedAfterPause: () =>
             {
                 _trackingService.SetPresencePaused(false);
                 _presenceCheckService.NotifyPromptClosed();

@@ -391,7 +391,10 @@ public class BalanceSyncService
             await FlushPendingSpendAsync();
 
         var settings = _settingsService.Settings;
-        await RefreshSupabaseBalanceAsync(settings);
+        if (settings.Mode == SyncBackendMode.LocalServer)
+            await RefreshLocalBalanceAsync(settings.LocalServerUrl);
+        else
+            await RefreshSupabaseBalanceAsync(settings);
     }
 
     public async Task<(bool Success, PairingCodeResult? Code, string? Error)> CreatePairingCodeAsync()
@@ -646,6 +649,8 @@ public class BalanceSyncService
     private async Task<bool> SubmitActivityChunkAsync(int durationSeconds, string idempotencyKey)
     {
         var settings = _settingsService.Settings;
+        if (settings.Mode == SyncBackendMode.LocalServer)
+            return await SubmitLocalActivityAsync(settings.LocalServerUrl, durationSeconds, idempotencyKey);
         return await SubmitSupabaseActivityAsync(settings, durationSeconds, idempotencyKey);
     }
 

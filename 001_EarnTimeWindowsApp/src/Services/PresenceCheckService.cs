@@ -52,7 +52,7 @@ public class PresenceCheckService
     {
         if (_isPromptOpen) return null;
 
-        var productive = info.Category == UsageCategory.Productive;
+        var productive = info.Category == AppCategory.Productive;
         var eligibleForChecks = productive && !info.IsIdlePaused && !info.IsLocked && !info.IsAppPaused;
 
         // Ineligible seconds leave _passiveSeconds as it is: they neither add to it nor drain it.

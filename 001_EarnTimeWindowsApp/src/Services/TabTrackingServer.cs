@@ -754,9 +754,11 @@ public class TabTrackingServer : IDisposable
                 }
                 else
                 {
-                    // Neither a rule nor the classifier decided, so the extension is asked to
-                    // confirm the category.
+                    // Neither a rule nor the classifier decided, so the site goes on the pending
+                    // list once and the extension is asked to confirm the category.
                     category = SiteCategory.PendingReview;
+
+                    _siteRulesService.AddOrUpdateRule(normVal, SiteCategory.PendingReview, "Ожидает решения");
 
                     finalReason = "Новый сайт (подтвердите категорию)";
                 }
