@@ -1,4 +1,3 @@
-using System.Text.Json;
 using EarnTime.Windows.App.Models;
 using EarnTime.Windows.App.Services;
 
@@ -7,28 +6,6 @@ namespace EarnTime.Tests;
 /// <summary>Settings, rules, the tracking tick, the break reminder and the presence check.</summary>
 public class ServiceTests
 {
-    /// <summary>The services the tick needs, created as MainWindow creates them.</summary>
-    private sealed class Tracker : IDisposable
-    {
-        public readonly RulesService Rules = new();
-        public readonly SiteRulesService SiteRules = new();
-        public readonly TabTrackingServer TabServer;
-        public readonly TrackingService Tracking;
-
-        public Tracker()
-        {
-            TabServer = new TabTrackingServer(SiteRules, new AiClassifierService(new SettingsService()));
-            Tracking = new TrackingService(Rules, SiteRules, TabServer);
-        }
-
-        public Task ReportTab(object message) => TabServer.ProcessIncomingMessageAsync(JsonSerializer.Serialize(message));
-
-        public ActivityInfo Tick(string processName, int idleSeconds = 0, bool ownWindow = false) =>
-            Tracking.BuildActivity(new ForegroundSnapshot(processName, "", idleSeconds, false, ownWindow));
-
-        public void Dispose() => TabServer.Dispose();
-    }
-
     [Fact]
     public void SettingsSurviveARestartAndABrokenFileGivesDefaults()
     {
@@ -95,7 +72,7 @@ public class ServiceTests
     public void TickTakesTheProgramRule()
     {
         using var sandbox = new AppDataSandbox();
-        using var tracker = new Tracker();
+        using var tracker = new AppServices();
         tracker.Rules.AddOrUpdateRule("code.exe", "VS Code", AppCategory.Productive);
 
         var coding = tracker.Tick("Code.exe");
@@ -109,10 +86,10 @@ public class ServiceTests
     public async Task BrowserTickTakesTheSiteRuleElseTheTabVerdict()
     {
         using var sandbox = new AppDataSandbox();
-        using var tracker = new Tracker();
+        using var tracker = new AppServices();
         tracker.Rules.AddOrUpdateRule("chrome.exe", "Chrome", AppCategory.Entertainment);
 
-        await tracker.ReportTab(new { domain = "docs.python.org", title = "Python tutorial" });
+        await tracker.Send(new { domain = "docs.python.org", title = "Python tutorial" });
         var tab = tracker.Tick("chrome.exe");
         Assert.True(tab.IsBrowserTab);
         Assert.Equal("docs.python.org", tab.BrowserDomain);
@@ -124,10 +101,10 @@ public class ServiceTests
         tracker.SiteRules.AddOrUpdateRule("python.org", SiteCategory.Entertainment, "dashboard");
         Assert.Equal(AppCategory.Entertainment, tracker.Tick("chrome.exe").Category);
 
-        await tracker.ReportTab(new { domain = "unknown.example", title = "Home" });
+        await tracker.Send(new { domain = "unknown.example", title = "Home" });
         Assert.Equal(AppCategory.Neutral, tracker.Tick("chrome.exe").Category);
 
-        await tracker.ReportTab(new { domain = "bank.example", title = "Bank", isPrivate = true });
+        await tracker.Send(new { domain = "bank.example", title = "Bank", isPrivate = true });
         Assert.Equal(AppCategory.Ignore, tracker.Tick("chrome.exe").Category);
     }
 
@@ -135,7 +112,7 @@ public class ServiceTests
     public async Task IdleAndBothPausesStopCrediting()
     {
         using var sandbox = new AppDataSandbox();
-        using var tracker = new Tracker();
+        using var tracker = new AppServices();
         tracker.Rules.AddOrUpdateRule("code.exe", "", AppCategory.Productive);
         tracker.Tracking.IdleThresholdSeconds = 60;
         var sync = new BalanceSyncService(new SettingsService());
@@ -183,15 +160,15 @@ public class ServiceTests
     public async Task PassiveVideoStretchesIdleAndBringsAPresenceChallenge()
     {
         using var sandbox = new AppDataSandbox();
-        using var tracker = new Tracker();
+        using var tracker = new AppServices();
         object Report(bool playing, string caption) => new
         {
             domain = "youtube.com", title = "Python tutorial for beginners", isVideo = true, videoId = "v1",
             videoPlaying = playing, captionSnippet = caption
         };
-        await tracker.ReportTab(Report(false, "Today we study recursion and recursion again"));
+        await tracker.Send(Report(false, "Today we study recursion and recursion again"));
         Assert.False(tracker.Tick("chrome.exe", idleSeconds: 5).IsPassiveVideo);
-        await tracker.ReportTab(Report(true, "Recursion calls itself until the base case"));
+        await tracker.Send(Report(true, "Recursion calls itself until the base case"));
 
         var watching = tracker.Tick("chrome.exe", idleSeconds: 600);
         Assert.True(watching.IsPassiveVideo);

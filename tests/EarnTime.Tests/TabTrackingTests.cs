@@ -12,46 +12,6 @@ namespace EarnTime.Tests;
 /// <summary>The browser's path: native host, tab server, classifier and site rules.</summary>
 public class TabTrackingTests
 {
-    private const string TabUrl = "http://127.0.0.1:49200/tab/";
-
-    /// <summary>The tab server and its helpers, created as MainWindow creates them.</summary>
-    private sealed class App : IDisposable
-    {
-        public readonly SettingsService Settings = new();
-        public readonly SiteRulesService SiteRules = new();
-        public readonly AiClassifierService Classifier;
-        public readonly TabTrackingServer Server;
-
-        public App()
-        {
-            Classifier = new AiClassifierService(Settings);
-            Server = new TabTrackingServer(SiteRules, Classifier);
-        }
-
-        public string Token => File.ReadAllText(TabTrackingServer.GetIpcTokenFilePath()).Trim();
-
-        public async Task<JsonElement> Send(object message) =>
-            JsonDocument.Parse(await Server.ProcessIncomingMessageAsync(JsonSerializer.Serialize(message))).RootElement;
-
-        /// <summary>Waits until the HTTP transport answers (a tokenless request gets 401).</summary>
-        public void WaitForHttp()
-        {
-            using var client = new HttpClient();
-            for (int i = 0; i < 50; i++)
-            {
-                try
-                {
-                    if (client.PostAsync(TabUrl, new StringContent("{}")).Result.StatusCode == HttpStatusCode.Unauthorized) return;
-                }
-                catch (AggregateException) { }
-                Thread.Sleep(100);
-            }
-            throw new InvalidOperationException("the tab server's HTTP transport did not start");
-        }
-
-        public void Dispose() => Server.Dispose();
-    }
-
     /// <summary>
     /// Starts the native host as the browser does, writes length-prefixed messages, reads the replies.
     /// A pipe folder (TMPDIR on Linux) of its own keeps it away from pipes that earlier tests' servers left listening.
@@ -94,7 +54,7 @@ public class TabTrackingTests
     public void NativeHostForwardsTabReportsAndOverridesToTheApp()
     {
         using var sandbox = new AppDataSandbox();
-        using var app = new App();
+        using var app = new AppServices();
         app.WaitForHttp();
 
         var replies = RunNativeHost(sandbox.Root, null,
@@ -112,7 +72,7 @@ public class TabTrackingTests
         Assert.Equal("Productive", replies[3].GetProperty("category").GetString());
         Assert.Equal("Ignore", replies[4].GetProperty("category").GetString());
         Assert.Equal("private", replies[4].GetProperty("domain").GetString());
-        Assert.Equal("private", app.Server.CurrentTab!.Domain);
+        Assert.Equal("private", app.TabServer.CurrentTab!.Domain);
     }
 
     [Fact]
@@ -123,7 +83,7 @@ public class TabTrackingTests
         // and the host's HTTP request is refused at once.
         using var blocker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         blocker.Bind(new IPEndPoint(IPAddress.Loopback, 49200));
-        using var app = new App();
+        using var app = new AppServices();
         Thread.Sleep(300);
 
         var reply = RunNativeHost(sandbox.Root, null, new { domain = "docs.python.org", title = "Python tutorial" }).Single();
@@ -139,12 +99,12 @@ public class TabTrackingTests
         Assert.Equal("app_offline", RunNativeHost(sandbox.Root, sandbox.Root, new { domain = "a.example" }).Single().GetProperty("status").GetString());
 
         // The token stays on disk after the app exits: the host still finds nobody to talk to.
-        using (var first = new App()) first.WaitForHttp();
+        using (var first = new AppServices()) first.WaitForHttp();
         Assert.Equal("app_offline", RunNativeHost(sandbox.Root, sandbox.Root, new { domain = "a.example" }).Single().GetProperty("status").GetString());
 
         // An app that answers in plain text gets its reply wrapped in a JSON object.
         using var plainApp = new HttpListener();
-        plainApp.Prefixes.Add(TabUrl);
+        plainApp.Prefixes.Add(AppServices.TabUrl);
         plainApp.Start();
         _ = Task.Run(async () =>
         {
@@ -161,13 +121,13 @@ public class TabTrackingTests
     public async Task TransportsRefuseBadRequests()
     {
         using var sandbox = new AppDataSandbox();
-        using var app = new App();
+        using var app = new AppServices();
         app.WaitForHttp();
         using var client = new HttpClient();
 
         HttpStatusCode Post(Action<HttpRequestMessage> change, string body = "{\"domain\":\"a.example\"}")
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, TabUrl) { Content = new StringContent(body) };
+            var request = new HttpRequestMessage(HttpMethod.Post, AppServices.TabUrl) { Content = new StringContent(body) };
             request.Headers.Add("X-EarnTime-Token", app.Token);
             change(request);
             return client.Send(request).StatusCode;
@@ -197,7 +157,7 @@ public class TabTrackingTests
     public async Task UndecidedSiteBecomesPendingOnceAndARuleWhenResolved()
     {
         using var sandbox = new AppDataSandbox();
-        using var app = new App();
+        using var app = new AppServices();
         int changes = 0;
         app.SiteRules.OnRulesChanged += () => changes++;
 
@@ -253,9 +213,9 @@ public class TabTrackingTests
     public async Task RepliesCarryBlockFieldsAtZeroBalance()
     {
         using var sandbox = new AppDataSandbox();
-        using var app = new App();
+        using var app = new AppServices();
         int balance = 0;
-        app.Server.AttachBalanceProvider(() => balance);
+        app.TabServer.AttachBalanceProvider(() => balance);
         app.SiteRules.AddOrUpdateRule("games.example", SiteCategory.Entertainment, "test");
 
         var site = await app.Send(new { domain = "games.example", title = "Lobby" });

@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
+using EarnTime.Windows.App.Models;
+using EarnTime.Windows.App.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -26,6 +29,54 @@ public sealed class AppDataSandbox : IDisposable
     {
         try { Directory.Delete(Root, true); } catch { }
     }
+}
+
+/// <summary>The app's services, created and joined as MainWindow creates them (the tracking timer is not started).</summary>
+public sealed class AppServices : IDisposable
+{
+    public const string TabUrl = "http://127.0.0.1:49200/tab/";
+
+    public readonly SettingsService Settings = new();
+    public readonly RulesService Rules = new();
+    public readonly SiteRulesService SiteRules = new();
+    public readonly AiClassifierService Classifier;
+    public readonly TabTrackingServer TabServer;
+    public readonly TrackingService Tracking;
+
+    public AppServices()
+    {
+        Classifier = new AiClassifierService(Settings);
+        TabServer = new TabTrackingServer(SiteRules, Classifier);
+        Tracking = new TrackingService(Rules, SiteRules, TabServer);
+    }
+
+    public string Token => File.ReadAllText(TabTrackingServer.GetIpcTokenFilePath()).Trim();
+
+    /// <summary>A tab report or command, as the transports hand it to the tab server.</summary>
+    public async Task<JsonElement> Send(object message) =>
+        JsonDocument.Parse(await TabServer.ProcessIncomingMessageAsync(JsonSerializer.Serialize(message))).RootElement;
+
+    /// <summary>One tick's decisions for the given foreground program.</summary>
+    public ActivityInfo Tick(string processName, int idleSeconds = 0, bool ownWindow = false) =>
+        Tracking.BuildActivity(new ForegroundSnapshot(processName, "", idleSeconds, false, ownWindow));
+
+    /// <summary>Waits until the HTTP transport answers (a tokenless request gets 401).</summary>
+    public void WaitForHttp()
+    {
+        using var client = new HttpClient();
+        for (int i = 0; i < 50; i++)
+        {
+            try
+            {
+                if (client.PostAsync(TabUrl, new StringContent("{}")).Result.StatusCode == HttpStatusCode.Unauthorized) return;
+            }
+            catch (AggregateException) { }
+            Thread.Sleep(100);
+        }
+        throw new InvalidOperationException("the tab server's HTTP transport did not start");
+    }
+
+    public void Dispose() => TabServer.Dispose();
 }
 
 /// <summary>Runs the stand-in server (stubs/EarnTime.Server) from the test's folder.</summary>
