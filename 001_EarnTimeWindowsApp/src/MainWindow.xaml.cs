@@ -998,7 +998,8 @@ public partial class MainWindow : Window
     {
         if (e.Key == Key.Enter)
         {
-            BtnClaimPairCode_Click(sender, new RoutedEventArgs());
+            if (BtnClaimPairCode.IsEnabled)
+                BtnClaimPairCode_Click(sender, new RoutedEventArgs());
             e.Handled = true;
             return;
         }
@@ -1270,10 +1271,10 @@ public partial class MainWindow : Window
             Height = Math.Max(MinHeight, screen.Height * 0.90);
         }
 
-        Left = screen.Left + (screen.Width - ActualWidth) / 2;
-        Top = screen.Top + (screen.Height - ActualHeight) / 2;
+        Left = screen.Left + (screen.Width - Width) / 2;
+        Top = screen.Top + (screen.Height - Height) / 2;
 
-        UpdateResponsiveLayout(ActualWidth);
+        UpdateResponsiveLayout(Width);
 
         string[] args = Environment.GetCommandLineArgs();
         // Windows started by autostart come up hidden, with only the tray icon.

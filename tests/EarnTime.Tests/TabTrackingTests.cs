@@ -14,9 +14,8 @@ public class TabTrackingTests
 {
     /// <summary>
     /// Starts the native host as the browser does, writes length-prefixed messages, reads the replies.
-    /// A pipe folder (TMPDIR on Linux) of its own keeps it away from pipes that earlier tests' servers left listening.
     /// </summary>
-    private static List<JsonElement> RunNativeHost(string appDataRoot, string? pipeFolder, params object[] messages)
+    private static List<JsonElement> RunNativeHost(string appDataRoot, params object[] messages)
     {
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EarnTime.NativeHost"))
         {
@@ -24,7 +23,6 @@ public class TabTrackingTests
             RedirectStandardOutput = true
         };
         start.Environment["XDG_CONFIG_HOME"] = appDataRoot;
-        if (pipeFolder != null) start.Environment["TMPDIR"] = pipeFolder;
         using var host = Process.Start(start)!;
 
         var stdin = host.StandardInput.BaseStream;
@@ -55,9 +53,8 @@ public class TabTrackingTests
     {
         using var sandbox = new AppDataSandbox();
         using var app = new AppServices();
-        app.WaitForHttp();
 
-        var replies = RunNativeHost(sandbox.Root, null,
+        var replies = RunNativeHost(sandbox.Root,
             new { type = "ACTIVE_TAB", domain = "www.youtube.com", title = "Python tutorial for beginners", isVideo = true, videoId = "tut1" },
             new { type = "ACTIVE_TAB", domain = "youtube.com", title = "Minecraft gameplay #12", isVideo = true, videoId = "game1" },
             new { type = "SET_OVERRIDE", domain = "youtube.com", videoId = "game1", category = "Productive", title = "Minecraft gameplay #12" },
@@ -79,14 +76,15 @@ public class TabTrackingTests
     public void NativeHostFallsBackToThePipeWhenHttpIsDown()
     {
         using var sandbox = new AppDataSandbox();
-        // A bound socket that never listens holds the port: the app's HTTP transport can't start
-        // and the host's HTTP request is refused at once.
-        using var blocker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        blocker.Bind(new IPEndPoint(IPAddress.Loopback, 49200));
-        using var app = new AppServices();
-        Thread.Sleep(300);
+        // A listener that drops every connection holds the port: the app's HTTP transport can't start
+        // and the host's HTTP request fails at once.
+        using var blocker = new TcpListener(IPAddress.Loopback, 49200);
+        blocker.Start();
+        _ = Task.Run(async () => { while (true) (await blocker.AcceptSocketAsync()).Close(); });
+        using var app = new AppServices(waitForHttp: false);
+        using (var probe = new NamedPipeClientStream(".", "EarnTimeTabPipe", PipeDirection.InOut, PipeOptions.CurrentUserOnly)) probe.Connect(5000);
 
-        var reply = RunNativeHost(sandbox.Root, null, new { domain = "docs.python.org", title = "Python tutorial" }).Single();
+        var reply = RunNativeHost(sandbox.Root, new { domain = "docs.python.org", title = "Python tutorial" }).Single();
 
         Assert.Equal("Productive", reply.GetProperty("category").GetString());
         Assert.Equal("docs.python.org", reply.GetProperty("domain").GetString());
@@ -96,11 +94,11 @@ public class TabTrackingTests
     public void NativeHostAnswersAppOfflineAndWrapsPlainText()
     {
         using var sandbox = new AppDataSandbox();
-        Assert.Equal("app_offline", RunNativeHost(sandbox.Root, sandbox.Root, new { domain = "a.example" }).Single().GetProperty("status").GetString());
+        Assert.Equal("app_offline", RunNativeHost(sandbox.Root, new { domain = "a.example" }).Single().GetProperty("status").GetString());
 
         // The token stays on disk after the app exits: the host still finds nobody to talk to.
-        using (var first = new AppServices()) first.WaitForHttp();
-        Assert.Equal("app_offline", RunNativeHost(sandbox.Root, sandbox.Root, new { domain = "a.example" }).Single().GetProperty("status").GetString());
+        new AppServices().Dispose();
+        Assert.Equal("app_offline", RunNativeHost(sandbox.Root, new { domain = "a.example" }).Single().GetProperty("status").GetString());
 
         // An app that answers in plain text gets its reply wrapped in a JSON object.
         using var plainApp = new HttpListener();
@@ -112,7 +110,7 @@ public class TabTrackingTests
             context.Response.OutputStream.Write("started"u8);
             context.Response.Close();
         });
-        var wrapped = RunNativeHost(sandbox.Root, sandbox.Root, new { domain = "a.example" }).Single();
+        var wrapped = RunNativeHost(sandbox.Root, new { domain = "a.example" }).Single();
         Assert.Equal("ok", wrapped.GetProperty("status").GetString());
         Assert.Equal("started", wrapped.GetProperty("category").GetString());
     }
@@ -122,7 +120,6 @@ public class TabTrackingTests
     {
         using var sandbox = new AppDataSandbox();
         using var app = new AppServices();
-        app.WaitForHttp();
         using var client = new HttpClient();
 
         HttpStatusCode Post(Action<HttpRequestMessage> change, string body = "{\"domain\":\"a.example\"}")
@@ -146,10 +143,10 @@ public class TabTrackingTests
 
         using var pipe = new NamedPipeClientStream(".", "EarnTimeTabPipe", PipeDirection.InOut, PipeOptions.CurrentUserOnly);
         await pipe.ConnectAsync(2000);
-        using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
-        using var reader = new StreamReader(pipe, leaveOpen: true);
+        // The server answers the token line and closes the pipe, so the writer is left undisposed.
+        var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+        using var reader = new StreamReader(pipe, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: false, leaveOpen: true);
         await writer.WriteLineAsync("EARNTIME-TOKEN:" + new string('0', 64));
-        await writer.WriteLineAsync("{\"domain\":\"a.example\"}");
         Assert.Equal("{\"status\":\"unauthorized\"}", await reader.ReadLineAsync());
     }
 

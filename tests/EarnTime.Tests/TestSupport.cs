@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
 using EarnTime.Windows.App.Models;
@@ -31,7 +32,10 @@ public sealed class AppDataSandbox : IDisposable
     }
 }
 
-/// <summary>The app's services, created and joined as MainWindow creates them (the tracking timer is not started).</summary>
+/// <summary>
+/// The app's services, created and joined as MainWindow creates them (the tracking timer is not started).
+/// It waits for the tab server's HTTP transport, which would otherwise start after a quick Dispose and keep the port.
+/// </summary>
 public sealed class AppServices : IDisposable
 {
     public const string TabUrl = "http://127.0.0.1:49200/tab/";
@@ -43,11 +47,12 @@ public sealed class AppServices : IDisposable
     public readonly TabTrackingServer TabServer;
     public readonly TrackingService Tracking;
 
-    public AppServices()
+    public AppServices(bool waitForHttp = true)
     {
         Classifier = new AiClassifierService(Settings);
         TabServer = new TabTrackingServer(SiteRules, Classifier);
         Tracking = new TrackingService(Rules, SiteRules, TabServer);
+        if (waitForHttp) WaitForHttp();
     }
 
     public string Token => File.ReadAllText(TabTrackingServer.GetIpcTokenFilePath()).Trim();
@@ -60,20 +65,18 @@ public sealed class AppServices : IDisposable
     public ActivityInfo Tick(string processName, int idleSeconds = 0, bool ownWindow = false) =>
         Tracking.BuildActivity(new ForegroundSnapshot(processName, "", idleSeconds, false, ownWindow));
 
-    /// <summary>Waits until the HTTP transport answers (a tokenless request gets 401).</summary>
-    public void WaitForHttp()
+    /// <summary>
+    /// Waits until the HTTP transport listens and answers (a tokenless request gets 401). No request is sent
+    /// before the port listens: on Linux a connection that arrives while HttpListener starts stops it.
+    /// </summary>
+    private void WaitForHttp()
     {
-        using var client = new HttpClient();
-        for (int i = 0; i < 50; i++)
-        {
-            try
-            {
-                if (client.PostAsync(TabUrl, new StringContent("{}")).Result.StatusCode == HttpStatusCode.Unauthorized) return;
-            }
-            catch (AggregateException) { }
+        for (int i = 0; i < 50 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == 49200); i++)
             Thread.Sleep(100);
-        }
-        throw new InvalidOperationException("the tab server's HTTP transport did not start");
+        Thread.Sleep(100);
+        using var client = new HttpClient();
+        if (client.PostAsync(TabUrl, new StringContent("{}")).Result.StatusCode != HttpStatusCode.Unauthorized)
+            throw new InvalidOperationException("the tab server's HTTP transport did not start");
     }
 
     public void Dispose() => TabServer.Dispose();

@@ -62,6 +62,7 @@ public class BalanceSyncService
     public void ResetAuthToken()
     {
         _jwtToken = null;
+        _settingsService.Settings.AuthAccessToken = "";
         _deviceRegistered = false;
     }
 
@@ -366,7 +367,7 @@ public class BalanceSyncService
                     req.Headers.Add("Prefer", "return=minimal");
                     req.Content = new StringContent(JsonSerializer.Serialize(new { rate_work = rateWork, rate_reward = rateReward }),
                         Encoding.UTF8, "application/json");
-                    await _httpClient.SendAsync(req);
+                    (await _httpClient.SendAsync(req)).EnsureSuccessStatusCode();
                 }
                 AppendLog($"Курс обновлён: {rateWork}:{rateReward}");
             }
@@ -713,7 +714,7 @@ public class BalanceSyncService
                 using var doc = JsonDocument.Parse(body);
                 var root = doc.RootElement;
                 var granted = root.GetProperty("granted_seconds").GetInt32();
-                ServerBalanceSeconds = (int)root.GetProperty("new_balance").GetInt64();
+                lock (_queueLock) { ServerBalanceSeconds = Math.Max(0, (int)root.GetProperty("new_balance").GetInt64() - _unreportedSpendSeconds); }
                 IsConnected = true;
                 LastErrorDetail = null;
                 StatusSummary = FormatCloudSummary();

@@ -189,9 +189,10 @@ public class TabTrackingServer : IDisposable
     {
         while (!_cts.Token.IsCancellationRequested)
         {
+            NamedPipeServerStream? pipe = null;
             try
             {
-                NamedPipeServerStream pipe = new(
+                pipe = new(
                     PipeName,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
@@ -204,10 +205,12 @@ public class TabTrackingServer : IDisposable
             }
             catch (OperationCanceledException)
             {
+                pipe?.Dispose();
                 break;
             }
             catch
             {
+                pipe?.Dispose();
                 // Backs off after a failed create or wait. Cancellation during this delay throws
                 // past the catch and ends the loop.
                 await Task.Delay(100, _cts.Token);
@@ -242,7 +245,7 @@ public class TabTrackingServer : IDisposable
 
                 using StreamWriter writer = new(
                     pipe,
-                    Encoding.UTF8,
+                    new UTF8Encoding(false),
                     bufferSize: -1,
                     leaveOpen: true)
                 {
@@ -439,6 +442,7 @@ public class TabTrackingServer : IDisposable
         }
         catch
         {
+            context.Response.Abort();
         }
     }
 
@@ -538,7 +542,7 @@ public class TabTrackingServer : IDisposable
                         "Выбрано пользователем в расширении");
                 }
 
-                if (CurrentTab != null)
+                if (CurrentTab != null && CurrentTab.Domain == normalizedDomain)
                 {
                     CurrentTab.AiCategory =
                         selectedCategory.ToString();
