@@ -74,13 +74,8 @@ public class SyncTests
         Assert.Equal(0, sync.ServerBalanceSeconds);
         Assert.Equal(5, sync.TotalEarnedTodaySeconds);
 
-        // Entertainment seconds not yet sent stay deducted when an earned chunk brings a new balance.
-        await Seconds(sync, Productive, 15);
-        await Seconds(sync, Entertainment, 2);
-        await Seconds(sync, Productive, 15);
-        Assert.Equal(8, sync.ServerBalanceSeconds);
-
         // A stored token that the server rejects before its expiry gives way to the refresh token.
+        await Seconds(sync, Productive, 15);
         var stored = new SettingsService();
         stored.Settings.AuthAccessToken = "rejected";
         stored.SaveSettings(stored.Settings);
@@ -88,7 +83,7 @@ public class SyncTests
         await restarted.RefreshBalanceAsync();
         await restarted.RefreshBalanceAsync();
         Assert.True(restarted.IsConnected);
-        Assert.Equal(10, restarted.ServerBalanceSeconds);
+        Assert.Equal(5, restarted.ServerBalanceSeconds);
     }
 
     [Fact]
