@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             DwmSetWindowAttribute(hwnd, DwmwaWindowCornerPreference, ref pref, sizeof(int));
 
             // A COLORREF is laid out as 0x00BBGGRR, so the low byte is red, not blue.
-            int borderColor = unchecked((int)0x002A2727);
+            int borderColor = 0x002A2727;
             DwmSetWindowAttribute(hwnd, DwmwaBorderColor, ref borderColor, sizeof(int));
         }
     }
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
             bool notificationSent = _breakReminderService.ProcessSecond(isActivelyWorking);
             if (notificationSent)
             {
-                _trayManager.ShowNotification("Пора сделать перерыв", $"Непрерывная работа 45 минут. Отдохните от экрана 5 минут.");
+                _trayManager.ShowNotification("Пора сделать перерыв", "Непрерывная работа 45 минут. Отдохните от экрана 5 минут.");
             }
 
             // The service returns a challenge only when a check is due; otherwise it returns null.
@@ -368,13 +368,12 @@ public partial class MainWindow : Window
             // that one video and not to the whole domain.
             if (tab.Domain.Contains("youtube.com") && tab.IsVideo && !string.IsNullOrEmpty(tab.VideoId))
             {
-                var classifierCat = siteCat.ToString();
                 _aiClassifier.SetUserOverride("youtube:" + tab.VideoId, tab.Title, siteCat, "Установлено с дашборда");
                 // The tab object is updated as well as the classifier, so the badge redraws at
                 // once. OnTabChanged compares these strings with "Productive", so they must match
                 // the enum names.
                 tab.AiCategory = siteCat == SiteCategory.Entertainment ? "Entertainment" : (siteCat == SiteCategory.Productive ? "Productive" : "Neutral");
-                tab.AiReason = "Выбрано пользователем: " + classifierCat;
+                tab.AiReason = "Выбрано пользователем: " + siteCat;
             }
             else if (!string.IsNullOrWhiteSpace(tab.Domain))
             {

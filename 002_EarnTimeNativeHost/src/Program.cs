@@ -55,17 +55,17 @@ namespace EarnTime.NativeHost
             using var stdin = Console.OpenStandardInput();
             using var stdout = Console.OpenStandardOutput();
 
-            byte[] typeBuf = new byte[4];
+            byte[] lengthPrefixBuf = new byte[4];
 
             while (true)
             {
                 try
                 {
-                    if (stdin.Read(typeBuf, 0, 4) < 4) break;
+                    if (stdin.Read(lengthPrefixBuf, 0, 4) < 4) break;
                     // The length prefix is read in this machine's byte order, matching what the
                     // browser writes. Zero, negative or over-1 MiB lengths end the loop, and with
                     // it the host.
-                    int len = BitConverter.ToInt32(typeBuf, 0);
+                    int len = BitConverter.ToInt32(lengthPrefixBuf, 0);
                     if (len <= 0 || len > 1024 * 1024) break;
 
                     byte[] payload = new byte[len];
@@ -173,9 +173,9 @@ namespace EarnTime.NativeHost
         {
             try
             {
-                string exePath = AppContext.BaseDirectory;
-                string manifestPath = Path.Combine(exePath, $"{HostName}.json");
-                string hostExePath = Path.Combine(exePath, "EarnTime.NativeHost.exe");
+                string hostDir = AppContext.BaseDirectory;
+                string manifestPath = Path.Combine(hostDir, $"{HostName}.json");
+                string hostExePath = Path.Combine(hostDir, "EarnTime.NativeHost.exe");
 
                 // Создаем манифест для Native Messaging
                 var manifest = new

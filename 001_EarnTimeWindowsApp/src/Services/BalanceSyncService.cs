@@ -680,7 +680,7 @@ public class BalanceSyncService
                         AppendLog($"LAN +{body.GrantedSeconds}s -> {ServerBalanceSeconds}s");
                     OnBalanceUpdated?.Invoke();
                 }
-            return true;
+                return true;
             }
 
             return false;
@@ -836,7 +836,7 @@ public class BalanceSyncService
         if (!string.IsNullOrWhiteSpace(refreshToken))
             settings.AuthRefreshToken = refreshToken;
         if (!string.IsNullOrWhiteSpace(userId))
-            settings.AuthUserId = userId!;
+            settings.AuthUserId = userId;
         settings.AuthExpiresAtUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expiresIn;
         _settingsService.SaveSettings(settings);
     }
@@ -853,7 +853,7 @@ public class BalanceSyncService
         }
         catch
         {
-            // Не блокируем работу iсли RPC регистрации устройства временно недоступен.
+            // Не блокируем работу если RPC регистрации устройства временно недоступен.
         }
     }
 

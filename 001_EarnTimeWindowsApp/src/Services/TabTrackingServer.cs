@@ -558,18 +558,18 @@ public class TabTrackingServer : IDisposable
                 // -1 means no provider is attached. Because blocking needs exactly 0, -1 never
                 // blocks.
                 int balance = _balanceProvider?.Invoke() ?? -1;
-                bool overrideYt = AiClassifierService.DomainMatches(normalizedDomain, "youtube.com");
+                bool overrideIsYouTube = AiClassifierService.DomainMatches(normalizedDomain, "youtube.com");
                 // Outside YouTube, a tab is blocked only when it is Entertainment and the balance
                 // is exactly 0. YouTube is never blocked outright and is limited through
                 // ytBlockMode instead.
-                bool overrideBlockDeny = !overrideYt &&
+                bool overrideShouldBlock = !overrideIsYouTube &&
                                          selectedCategory == SiteCategory.Entertainment &&
                                          balance == 0;
 
                 // Override block mode for YouTube at zero balance: Entertainment with a videoId
                 // gives player_and_feed, Entertainment without one gives feed_only, Productive
                 // gives none. Any other domain or nonzero balance gives none.
-                string overrideEnforcement = !overrideYt || balance != 0
+                string overrideYtBlockMode = !overrideIsYouTube || balance != 0
                     ? "none"
                     : !string.IsNullOrWhiteSpace(videoId) &&
                       selectedCategory == SiteCategory.Entertainment
@@ -586,8 +586,8 @@ public class TabTrackingServer : IDisposable
                         reason = "Установлено вручную",
                         domain = normalizedDomain,
                         balanceSeconds = balance,
-                        shouldBlock = overrideBlockDeny,
-                        ytBlockMode = overrideEnforcement
+                        shouldBlock = overrideShouldBlock,
+                        ytBlockMode = overrideYtBlockMode
                     });
             }
 
@@ -619,7 +619,7 @@ public class TabTrackingServer : IDisposable
                     ? vid.GetString()
                     : null;
 
-            string normVal =
+            string normalizedTabDomain =
                 domainVal.ToLowerInvariant()
                     .Replace("www.", "")
                     .Trim();
@@ -727,7 +727,7 @@ public class TabTrackingServer : IDisposable
 
             (SiteCategory category, string reason, _) =
                 await _aiClassifierService.ClassifyActivityAsync(
-                    normVal,
+                    normalizedTabDomain,
                     pageTitle,
                     videoIdValue,
                     signals);
@@ -737,20 +737,20 @@ public class TabTrackingServer : IDisposable
             // Manual site rules are skipped for YouTube, for AI chat domains, and for reddit pages
             // with a path hint that the classifier resolved. For every other domain, any rule
             // other than PendingReview replaces the classifier result.
-            if (!normVal.Contains("youtube.com") &&
-                !AiClassifierService.IsAiChatDomain(normVal) &&
-                !(AiClassifierService.DomainMatches(normVal, "reddit.com") &&
+            if (!normalizedTabDomain.Contains("youtube.com") &&
+                !AiClassifierService.IsAiChatDomain(normalizedTabDomain) &&
+                !(AiClassifierService.DomainMatches(normalizedTabDomain, "reddit.com") &&
                   !string.IsNullOrWhiteSpace(signals.PathHint) &&
                   category != SiteCategory.PendingReview))
             {
                 SiteCategory manual =
-                    _siteRulesService.GetCategory(normVal);
+                    _siteRulesService.GetCategory(normalizedTabDomain);
 
                 if (manual != SiteCategory.PendingReview)
                 {
                     category = manual;
 
-                    finalReason = $"Правило для {normVal}";
+                    finalReason = $"Правило для {normalizedTabDomain}";
                 }
                 else if (category != SiteCategory.PendingReview)
                 {
@@ -762,7 +762,7 @@ public class TabTrackingServer : IDisposable
                     // list once and the extension is asked to confirm the category.
                     category = SiteCategory.PendingReview;
 
-                    _siteRulesService.AddOrUpdateRule(normVal, SiteCategory.PendingReview, "Ожидает решения");
+                    _siteRulesService.AddOrUpdateRule(normalizedTabDomain, SiteCategory.PendingReview, "Ожидает решения");
 
                     finalReason = "Новый сайт (подтвердите категорию)";
                 }
@@ -845,7 +845,7 @@ public class TabTrackingServer : IDisposable
             BrowserTabInfo tabInfo =
                 new()
                 {
-                    Domain = normVal,
+                    Domain = normalizedTabDomain,
                     Url = url,
                     Title = pageTitle,
                     IsPrivate = false,
@@ -872,8 +872,8 @@ public class TabTrackingServer : IDisposable
             _ = Task.Run(() => OnTabChanged?.Invoke(tabInfo));
 
             int balanceAfter = _balanceProvider?.Invoke() ?? -1;
-            bool ytNorm = AiClassifierService.DomainMatches(normVal, "youtube.com");
-            bool blockDeny = !ytNorm &&
+            bool isYouTube = AiClassifierService.DomainMatches(normalizedTabDomain, "youtube.com");
+            bool shouldBlock = !isYouTube &&
                              category == SiteCategory.Entertainment &&
                              balanceAfter == 0;
 
@@ -881,7 +881,7 @@ public class TabTrackingServer : IDisposable
             // player_and_feed, while the override branch uses videoId instead. Neutral gives
             // preview_only, Entertainment without a video gives feed_only, and Productive gives
             // none.
-            string enforcementLevel = !ytNorm || balanceAfter != 0
+            string ytBlockMode = !isYouTube || balanceAfter != 0
                 ? "none"
                 : isVideo && category == SiteCategory.Entertainment
                     ? "player_and_feed"
@@ -897,11 +897,11 @@ public class TabTrackingServer : IDisposable
                     status = "ok",
                     category = category.ToString(),
                     reason = finalReason,
-                    domain = normVal,
+                    domain = normalizedTabDomain,
                     title = pageTitle,
                     balanceSeconds = balanceAfter,
-                    shouldBlock = blockDeny,
-                    ytBlockMode = enforcementLevel
+                    shouldBlock = shouldBlock,
+                    ytBlockMode = ytBlockMode
                 });
         }
         catch (Exception ex)
